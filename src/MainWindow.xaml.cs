@@ -32,13 +32,13 @@ namespace ixlelia
             buttonFillSerialComboBox.IsEnabled = false;
 
             // Update available COM ports
-            foreach (String S in SerialPort.GetPortNames())
-                comboBox.Items.Add(S);
+            foreach (String portName in SerialPort.GetPortNames())
+                comboBox.Items.Add(portName);
 
             // Check which port is a Mitara, if any
             int indexFound = await Task<int>.Run(() =>
             {
-                int temp = -1;
+                int mitaraIndex = -1;
 
                 for (int i = 0; i < comboBox.Items.Count; i++)
                 {
@@ -48,13 +48,13 @@ namespace ixlelia
                         serialPort.ReadTimeout = 500;
                         serialPort.Open();
                         serialPort.Write("getver");
-                        if (serialPort.ReadLine().StartsWith("Mitara Boot")) temp = i;
+                        if (serialPort.ReadLine().StartsWith("Mitara Boot")) mitaraIndex = i;
                         serialPort.Close();
                     }
                     catch (Exception) { serialPort.Close(); }
                 }
 
-                return temp;
+                return mitaraIndex;
             });
 
             // Select found Mitara, or first port if there is any
@@ -93,7 +93,7 @@ namespace ixlelia
             // Progress handler for progress bar
             IProgress<int> progressHandler = new Progress<int>(value =>
             {
-                progressBar1.Value = value;
+                progressBar.Value = value;
             });
 
             // Make copies of parameters, so that main thread can access them during update
@@ -115,17 +115,17 @@ namespace ixlelia
                     serialPort.ReadTimeout = 3000;
                     serialPort.Open();
 
-                    bool mitaraFound = true;
+                    bool readingVersion = true;
 
                     // Send command to give firmware version
                     serialPort.Write("getver");
                     int n = 0;
-                    while (mitaraFound)
+                    while (readingVersion)
                     {
                         if (serialPort.ReadByte() == '\n') n++;
                         if (n == 3)
                         {
-                            mitaraFound = false;
+                            readingVersion = false;
                             serialPort.DiscardInBuffer();
                         }
                     }
