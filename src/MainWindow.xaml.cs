@@ -36,7 +36,7 @@ namespace ixlelia
                 comboBox.Items.Add(portName);
 
             // Check which port is a Mitara, if any
-            int indexFound = await Task<int>.Run(() =>
+            int indexFound = await Task.Run(() =>
             {
                 int mitaraIndex = -1;
 
@@ -65,8 +65,7 @@ namespace ixlelia
                 if (indexFound != -1)
                 {
                     index = indexFound;
-                    string ss = comboBox.Items[indexFound].ToString();
-                    textBoxLog.Text += "Found Mitara WildFire on " + ss + "." + Environment.NewLine;
+                    textBoxLog.Text += "Found Mitara WildFire on " + comboBox.Items[indexFound] + "." + Environment.NewLine;
                 }
 
                 comboBox.IsEnabled = true;
@@ -182,7 +181,7 @@ namespace ixlelia
 
                         progressCounter++;
 
-                        decimal percentage = ((decimal)progressCounter / (decimal)progressLimit);
+                        decimal percentage = (decimal)progressCounter / progressLimit;
                         progressHandler.Report(Decimal.ToInt32(percentage * 100));
                     }
 
@@ -246,8 +245,7 @@ namespace ixlelia
 
         private void TextBoxLog_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            TextBox tb = (sender as TextBox);
-            tb.Text = "";
+            ((TextBox)sender).Text = "";
         }
     }
 }
